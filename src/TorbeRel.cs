@@ -359,7 +359,7 @@ namespace TorbeRel
     {
         public int FortranInt(double x)
         {
-            return Convert.ToInt16(Math.Floor(x));
+            return Convert.ToInt16(Math.Truncate(x));
         }
     }
 }
