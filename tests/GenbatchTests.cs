@@ -1,0 +1,82 @@
+namespace TalraDex.Tests
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Diagnostics;
+    using System.IO;
+    using System.Windows.Forms;
+    using Xunit;
+
+    public class GenbatchTests
+    {
+        internal static Genbatch Start(string folder, string exe, string collect, params string[] jobs)
+        {
+            string file = Path.Combine(folder, "job.txt");
+            List<string> lines = new List<string> { "0", "0", "'Simulation.gen'", "'Simulation.bst'", "'Simulation.lis'", "'Genbatch'", "' '",
+                "'" + folder + "'", "'.'", "'" + exe + "'", "1", "2", "YES", "INPUTOUTPUTBACKINGSTORE", "bst", "lis", "86", "0|255|0", "'BR'",
+                "Simulation-Batch.gen", collect, jobs.Length.ToString() };
+            lines.AddRange(jobs);
+            File.WriteAllLines(file, lines);
+            return new Genbatch(file);
+        }
+
+        internal static string[] Run(string folder, string exe, string collect, params string[] jobs)
+        {
+            Application.Run(Start(folder, exe, collect, jobs));
+            string listing = Path.Combine(folder, "Simulation.lis");
+            return File.Exists(listing) ? File.ReadAllLines(listing) : null;
+        }
+
+        // A batch program that logs its arguments and exits with the first of them.
+        private static string FakeGenBatch(string folder)
+        {
+            string exe = Path.Combine(folder, "fake-genbatch.exe");
+            File.WriteAllText(exe, "#!/bin/sh\necho \"$@\" >> calls.log\nexit $1\n");
+            Process.Start("chmod", "+x " + exe).WaitForExit();
+            return exe;
+        }
+
+        [Fact]
+        public void ExitCodesAreMappedAndCounted()
+        {
+            string folder = JobTests.NewFolder();
+            Genbatch form = Start(folder, FakeGenBatch(folder), "'0'", "a|0|0|1", "b|1|0|1", "c|2|0|1", "d|3|0|1", "e|7|0|1");
+            string warnings = null;
+            string faults = null;
+            form.FormClosing += delegate
+            {
+                warnings = form.Controls["labelWarning"].Text;
+                faults = form.Controls["labelFault"].Text;
+            };
+            Application.Run(form);
+            string[] listing = File.ReadAllLines(Path.Combine(folder, "Simulation.lis"));
+            string[] exits = new string[5];
+            for (int i = 0; i < 5; i++)
+            {
+                exits[i] = listing[listing.Length - 5 + i].Substring(0, 4);
+            }
+            Assert.Equal(new[] { "   1", "   2", "  -2", "  -3", "  -4" }, exits);
+            Assert.Equal("1", warnings);
+            Assert.Equal("3", faults);
+            // another batch program's exit code is kept as it is
+            listing = Run(JobTests.NewFolder(), "/bin/sh", "'0'", "f|-c \"exit 5\"|0|1");
+            Assert.StartsWith("   5   f", listing[listing.Length - 1]);
+        }
+
+        [Fact]
+        public void CollectStepWritesCoutputAndRunsTheProgram()
+        {
+            string folder = JobTests.NewFolder();
+            string[] listing = Run(folder, FakeGenBatch(folder), "'collect.gen'|'collect.lis'|'collect.bst'", "a.gen|1 BS6=\"a.bst\"|0|1");
+            Assert.Null(listing);
+            string[] coutput = File.ReadAllLines(Path.Combine(folder, "Coutput.dat"));
+            Assert.Equal("'collect.gen' :", coutput[6]);
+            Assert.Equal("1 :", coutput[14]);
+            Assert.StartsWith("'a.gen' 2 '", coutput[16]);
+            Assert.EndsWith(" 'a.bst'", coutput[16]);
+            Assert.Equal(":", coutput[17]);
+            string[] calls = File.ReadAllLines(Path.Combine(folder, "calls.log"));
+            Assert.StartsWith("IN=collect.gen/200, OUT=collect.lis/86, IN4=Coutput.dat/200, BS6=", calls[1]);
+        }
+    }
+}
