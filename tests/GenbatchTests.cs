@@ -9,7 +9,7 @@ namespace TalraDex.Tests
 
     public class GenbatchTests
     {
-        internal static Genbatch Start(string folder, string exe, string collect, params string[] jobs)
+        private static string Write(string folder, string exe, string collect, params string[] jobs)
         {
             string file = Path.Combine(folder, "job.txt");
             List<string> lines = new List<string> { "0", "0", "'Simulation.gen'", "'Simulation.bst'", "'Simulation.lis'", "'Genbatch'", "' '",
@@ -17,12 +17,12 @@ namespace TalraDex.Tests
                 "Simulation-Batch.gen", collect, jobs.Length.ToString() };
             lines.AddRange(jobs);
             File.WriteAllLines(file, lines);
-            return new Genbatch(file);
+            return file;
         }
 
         internal static string[] Run(string folder, string exe, string collect, params string[] jobs)
         {
-            Application.Run(Start(folder, exe, collect, jobs));
+            JobTests.Main("Genbatch", Write(folder, exe, collect, jobs));
             string listing = Path.Combine(folder, "Simulation.lis");
             return File.Exists(listing) ? File.ReadAllLines(listing) : null;
         }
@@ -40,7 +40,7 @@ namespace TalraDex.Tests
         public void ExitCodesAreMappedAndCounted()
         {
             string folder = JobTests.NewFolder();
-            Genbatch form = Start(folder, FakeGenBatch(folder), "'0'", "a|0|0|1", "b|1|0|1", "c|2|0|1", "d|3|0|1", "e|7|0|1");
+            Genbatch form = new Genbatch(Write(folder, FakeGenBatch(folder), "'0'", "a|0|0|1", "b|1|0|1", "c|1|0|1", "d|2|0|1", "e|3|0|1", "f|7|0|1"));
             string warnings = null;
             string faults = null;
             form.FormClosing += delegate
@@ -50,13 +50,13 @@ namespace TalraDex.Tests
             };
             Application.Run(form);
             string[] listing = File.ReadAllLines(Path.Combine(folder, "Simulation.lis"));
-            string[] exits = new string[5];
-            for (int i = 0; i < 5; i++)
+            string[] exits = new string[6];
+            for (int i = 0; i < 6; i++)
             {
-                exits[i] = listing[listing.Length - 5 + i].Substring(0, 4);
+                exits[i] = listing[listing.Length - 6 + i].Substring(0, 4);
             }
-            Assert.Equal(new[] { "   1", "   2", "  -2", "  -3", "  -4" }, exits);
-            Assert.Equal("1", warnings);
+            Assert.Equal(new[] { "   1", "   2", "   2", "  -2", "  -3", "  -4" }, exits);
+            Assert.Equal("2", warnings);
             Assert.Equal("3", faults);
             // another batch program's exit code is kept as it is
             listing = Run(JobTests.NewFolder(), "/bin/sh", "'0'", "f|-c \"exit 5\"|0|1");

@@ -6,18 +6,32 @@ namespace TalraDex.Tests
     using System;
     using System.Diagnostics;
     using System.IO;
+    using System.Linq;
     using System.Windows.Forms;
     using TorbeRel;
     using Xunit;
 
     public class JobTests
     {
-        internal static string[] Run(Action<string> job, params string[] lines)
+        // Runs a job the way DaldeVo starts it: TalraDex.exe NAME FILE.
+        internal static void Main(string job, string file)
+        {
+            typeof(Genbatch).Assembly.EntryPoint.Invoke(null, new object[] { new[] { job, file } });
+        }
+
+        internal static string[] Run(string job, params string[] lines)
         {
             string file = Path.GetTempFileName();
             File.WriteAllLines(file, lines);
-            job(file);
+            Main(job, file);
             return File.ReadAllLines(file);
+        }
+
+        // N 6, M 2, NPLS 2, NSTOR 1, stored dimension 2; y = 3 4 8 9 14 17; x1 = 1..6; x2 = 2 1 4 3 6 8
+        internal static string[] Rpls(params string[] options)
+        {
+            string[] data = { "6", "2", "2", "1", "2", "3", "4", "8", "9", "14", "17", "1", "2", "3", "4", "5", "6", "2", "1", "4", "3", "6", "8" };
+            return Run("Rpls", data.Concat(options).ToArray());
         }
 
         internal static string NewFolder()
@@ -53,7 +67,7 @@ namespace TalraDex.Tests
         {
             // Correlations: x1,x2 0.8 with each other, x3 with neither; y: 0.2, -0.2, 0.4.
             // By hand: {x3} 16 %, {x1,x2} (0.04 + 0.04 + 2 * 0.04 * 0.8) / 0.36 = 40 %, all three 40 + 16 = 56 %.
-            string[] result = Run(file => new Rselect(file),
+            string[] result = Run("Rselect",
                 "4", "0", "20", "1", "2", "1", "0", "0", "1", "3", "1", "1", "0", "0", "", "", "", "", "", "",
                 "1", "0.8", "0", "0.2", "0.8", "1", "0", "-0.2", "0", "0", "1", "0.4", "0.2", "-0.2", "0.4", "1",
                 "0", "0", "0", "0");
@@ -70,10 +84,8 @@ namespace TalraDex.Tests
         [Fact]
         public void RplsWithAllDimensionsIsTheLeastSquaresFit()
         {
-            // y = 3 4 8 9 14 17 on x1 = 1..6 and x2 = 2 1 4 3 6 8; least squares (numpy): -0.585585586 + 1.792792793 x1 + 0.869369369 x2
-            string[] result = Run(file => new Rpls(file),
-                "6", "2", "2", "1", "2", "3", "4", "8", "9", "14", "17", "1", "2", "3", "4", "5", "6", "2", "1", "4", "3", "6", "8",
-                "0", "0", "1", "0", "1", "1", "0", "0", "0");
+            // least squares (numpy): y = -0.585585586 + 1.792792793 x1 + 0.869369369 x2
+            string[] result = Rpls("0", "0", "1", "0", "1", "1", "0", "0", "0");
             Assert.Equal("0", result[0]);
             Assert.Equal(0.0518018018, Convert.ToDouble(result[2]), 9); // residual sum of squares / 6
             Assert.Equal(1.792792793, Convert.ToDouble(result[4]), 8);
@@ -86,9 +98,7 @@ namespace TalraDex.Tests
         public void RplsPressIsTheLeaveOneOutPredictionError()
         {
             // mean of (e / (1 - h))^2 over the six observations, from the hat matrix (numpy)
-            string[] result = Run(file => new Rpls(file),
-                "6", "2", "2", "1", "2", "3", "4", "8", "9", "14", "17", "1", "2", "3", "4", "5", "6", "2", "1", "4", "3", "6", "8",
-                "0", "0", "0", "0", "0", "1", "1", "0", "0");
+            string[] result = Rpls("0", "0", "0", "0", "0", "1", "1", "0", "0");
             Assert.Equal(new[] { "0", ":  Ifail" }, new[] { result[0], result[1] });
             Assert.Equal(0.153697336, Convert.ToDouble(result[2]), 8);
             Assert.Equal(":  Press", result[3]);
@@ -97,7 +107,7 @@ namespace TalraDex.Tests
         [Fact]
         public void PermuteWritesTheChosenPermutations()
         {
-            string[] result = Run(file => new Permute(file), "2", "2", "1", "3", "1", "2", "3");
+            string[] result = Run("Permute", "2", "2", "1", "3", "1", "2", "3");
             Assert.Equal(new[] { "0", "1", "1", "2", "1", "2", "1", "2", "1", "1" }, result);
         }
 
@@ -105,7 +115,7 @@ namespace TalraDex.Tests
         public void RgbconvertWritesTheContrastColours()
         {
             // hue turned by 180 degrees: red to cyan; 0.2 0.4 0.6 (210 degrees) to 30 degrees
-            string[] result = Run(file => new Rgbconvert(file), "1 0 0", "0.2  0.4 0.6");
+            string[] result = Run("Rgbconvert", "1 0 0", "0.2  0.4 0.6");
             Assert.Equal(new[] { "0 1 1", "0.6 0.4 0.2", ":" }, result);
         }
 
@@ -113,7 +123,7 @@ namespace TalraDex.Tests
         public void QtimedelayPausesForTheTimeAsked()
         {
             Stopwatch watch = Stopwatch.StartNew();
-            Run(file => new Qtimedelay(file), "0.3");
+            Run("Qtimedelay", "0.3");
             Assert.True(watch.ElapsedMilliseconds >= 300);
         }
 
@@ -128,7 +138,7 @@ namespace TalraDex.Tests
         {
             string title = null;
             Answer(dialog => { title = dialog.Text; Confirm(dialog); });
-            string[] result = Run(file => new Qyesno(file), "'Question'", "2", "'Go on?'", "'@hrtReally'", "YesNo", "Question");
+            string[] result = Run("Qyesno", "'Question'", "2", "'Go on?'", "'@hrtReally'", "YesNo", "Question");
             Assert.Equal("Question", title);
             Assert.Equal(new[] { "1 :" }, result);
         }
@@ -139,7 +149,7 @@ namespace TalraDex.Tests
             string folder = NewFolder();
             string title = null;
             Answer(dialog => { title = dialog.Controls[4].Text; Confirm(dialog); });
-            string[] result = Run(file => new Qdirectory(file), "' Pick a folder'", "'" + folder + "'", "' '", "' " + folder + "'", "NO");
+            string[] result = Run("Qdirectory", "' Pick a folder'", "'" + folder + "'", "' '", "' " + folder + "'", "NO");
             Assert.Equal("Pick a folder", title);
             Assert.Equal(new[] { "1 :", "'" + folder + "' :" }, result);
         }
@@ -150,7 +160,7 @@ namespace TalraDex.Tests
             string folder = NewFolder();
             File.WriteAllText(Path.Combine(folder, "run1.gen"), "");
             Answer(dialog => { dialog.Controls[7].Text = "run1.gen"; Confirm(dialog); });
-            string[] result = Run(file => new Qfilename(file),
+            string[] result = Run("Qfilename",
                 "'Pick a file'", "'" + folder + "'", "'" + Path.GetTempPath() + "'", "NO", "NO", "gen", "1", "'Gen files|*.gen'");
             string name = Path.Combine(folder, "run1.gen");
             Assert.Equal(new[] { "1 :", "'" + folder + "' :", "'" + name + "'", "'run1'", "'gen'", ":" }, result);
