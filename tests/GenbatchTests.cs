@@ -23,6 +23,11 @@ namespace TalraDex.Tests
         internal static string[] Run(string folder, string exe, string collect, params string[] jobs)
         {
             JobTests.Main("Genbatch", Write(folder, exe, collect, jobs));
+            return Listing(folder);
+        }
+
+        private static string[] Listing(string folder)
+        {
             string listing = Path.Combine(folder, "Simulation.lis");
             return File.Exists(listing) ? File.ReadAllLines(listing) : null;
         }
@@ -49,7 +54,7 @@ namespace TalraDex.Tests
                 faults = form.Controls["labelFault"].Text;
             };
             Application.Run(form);
-            string[] listing = File.ReadAllLines(Path.Combine(folder, "Simulation.lis"));
+            string[] listing = Listing(folder);
             string[] exits = new string[6];
             for (int i = 0; i < 6; i++)
             {

@@ -15,9 +15,10 @@ namespace GenBatch
             foreach (string arg in args)
             {
                 string value = arg.Substring(arg.IndexOf('=') + 1).TrimEnd(',');
-                if (value.LastIndexOf('/') > 0)
+                int width = value.LastIndexOf('/');
+                if (width > 0)
                 {
-                    value = value.Substring(0, value.LastIndexOf('/'));
+                    value = value.Substring(0, width);
                 }
                 value = value.Trim('"');
                 if (arg.StartsWith("IN="))
