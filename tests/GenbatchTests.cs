@@ -46,14 +46,12 @@ namespace TalraDex.Tests
         {
             string folder = JobTests.NewFolder();
             Genbatch form = new Genbatch(Write(folder, FakeGenBatch(folder), "'0'", "a|0|0|1", "b|1|0|1", "c|1|0|1", "d|2|0|1", "e|3|0|1", "f|7|0|1"));
-            string warnings = null;
-            string faults = null;
-            form.FormClosing += delegate
-            {
-                warnings = form.Controls["labelWarning"].Text;
-                faults = form.Controls["labelFault"].Text;
-            };
+            // 'BR': the bottom of its monitor's working area, which on the test display starts at 10,10
+            Assert.Equal(Screen.FromControl(form).WorkingArea.Bottom, form.Bottom + SystemInformation.Border3DSize.Height);
+            Control warnings = form.Controls["labelWarning"];
+            Control faults = form.Controls["labelFault"];
             Application.Run(form);
+            Application.DoEvents(); // the count of a last job that ended as the window closed
             string[] listing = Listing(folder);
             string[] exits = new string[6];
             for (int i = 0; i < 6; i++)
@@ -61,11 +59,38 @@ namespace TalraDex.Tests
                 exits[i] = listing[listing.Length - 6 + i].Substring(0, 4);
             }
             Assert.Equal(new[] { "   1", "   2", "   2", "  -2", "  -3", "  -4" }, exits);
-            Assert.Equal("2", warnings);
-            Assert.Equal("3", faults);
+            Assert.Equal("2", warnings.Text);
+            Assert.Equal("3", faults.Text);
             // another batch program's exit code is kept as it is
             listing = Run(JobTests.NewFolder(), "/bin/sh", "'0'", "f|-c \"exit 5\"|0|1");
             Assert.StartsWith("   5   f", listing[listing.Length - 1]);
+        }
+
+        [Fact]
+        public void ClosingStartsNoWaitingJob()
+        {
+            string folder = JobTests.NewFolder();
+            string calls = Path.Combine(folder, "calls.log");
+            string job = "j|-c \"echo j >> calls.log; sleep 2\"|0|1";
+            Genbatch form = new Genbatch(Write(folder, "/bin/sh", "'0'", job, job, job, job));
+            int started = 0;
+            form.FormClosing += delegate { started = File.ReadAllLines(calls).Length; };
+            JobTests.Answer(delegate(Form running) { System.Threading.Thread.Sleep(1000); running.Close(); });
+            Application.Run(form);
+            System.Threading.Thread.Sleep(3000);
+            Assert.Equal(started, File.ReadAllLines(calls).Length);
+        }
+
+        [Fact]
+        public void NoJobToRunStillWritesTheListing()
+        {
+            Timer stop = new Timer();
+            stop.Interval = 3000;
+            stop.Tick += delegate { Application.OpenForms[0].Close(); };
+            stop.Start();
+            string[] listing = Run(JobTests.NewFolder(), "/bin/sh", "'0'", "a|-c \"exit 0\"|0|0");
+            stop.Stop();
+            Assert.StartsWith("   0   a", listing[listing.Length - 1]);
         }
 
         [Fact]

@@ -30,18 +30,18 @@ public static class Utils
         int margin = 3;
 
         if (hP == horizontalPosition.Left)
-            newLeft = margin;
+            newLeft = theScreen.WorkingArea.Left + margin;
         else if (hP == horizontalPosition.Center)
-            newLeft = (theScreen.WorkingArea.Right - form.Width - border.Width) / 2;
+            newLeft = theScreen.WorkingArea.Left + (theScreen.WorkingArea.Width - form.Width - border.Width) / 2;
         else if (hP == horizontalPosition.Right)
             newLeft = theScreen.WorkingArea.Right - form.Width - border.Width - margin;
 
         if (vP == verticalPosition.Top)
             newTop = theScreen.WorkingArea.Top + margin;
         else if (vP == verticalPosition.Center)
-            newTop = (theScreen.WorkingArea.Height - form.Height - border.Height) / 2;
+            newTop = theScreen.WorkingArea.Top + (theScreen.WorkingArea.Height - form.Height - border.Height) / 2;
         else if (vP == verticalPosition.Bottom)
-            newTop = theScreen.WorkingArea.Height - form.Height - border.Height;
+            newTop = theScreen.WorkingArea.Bottom - form.Height - border.Height;
 
         form.Top = newTop;
         form.Left = newLeft;

@@ -87,6 +87,7 @@ public class Genbatch: Form {
 	bool flashProgressBar=false;
   	private bool OSisWindows7orBeyond = false;
    private bool isGenBatch = true;
+   private bool postProcessed = false;
 
    private int startNprocessors=0;
 
@@ -421,6 +422,7 @@ public class Genbatch: Form {
             ThreadPool.QueueUserWorkItem(new WaitCallback(ProcessFile),info);
          }
       }
+      if (numberJobs==0) BeginInvoke(new Genbatch.BarDelegate(UpdateBar)); // No job to run: finish at once
    }
 
 	private void FormInitialize() {
@@ -687,6 +689,8 @@ public class Genbatch: Form {
    }
 
    private void PostProcessing() {
+      if (postProcessed) return; // Once only: the last two jobs may end together
+      postProcessed=true;
       xlabelRemaining.Text="Postprocessing ...";
       this.Refresh();
 
@@ -859,6 +863,8 @@ public class Genbatch: Form {
       if (threadFinished==numberJobs) {
          // Skip, normal ending
       } else { // Must be killed
+         localThreadMaximum=0; // Start no waiting job
+         threadMaximum=0;
          string procName=Path.GetFileNameWithoutExtension(exeFilename);
          try {
          Process[] processes = Process.GetProcessesByName(procName);
@@ -905,13 +911,13 @@ public class Genbatch: Form {
 			windowState=1;
 			lastFormLocation.Y  = Top;
 			lastFormLocation.X = Left;
-			if (lastFormLocation.Y + fullFormHeight/2> currentScreen.WorkingArea.Height/2) {
+			if (lastFormLocation.Y + fullFormHeight/2> currentScreen.WorkingArea.Top + currentScreen.WorkingArea.Height/2) {
 				lastFormLocation.Y = lastFormLocation.Y + (fullFormHeight - value);				
 			}				
 			Height=value;
 		} else  if (windowState==1) {
 			windowState=0;
-			if (lastFormLocation.Y + fullFormHeight/2> currentScreen.WorkingArea.Height/2) {
+			if (lastFormLocation.Y + fullFormHeight/2> currentScreen.WorkingArea.Top + currentScreen.WorkingArea.Height/2) {
 				lastFormLocation.Y = lastFormLocation.Y - (fullFormHeight - value);				
 			}				
 			Height=fullFormHeight;
