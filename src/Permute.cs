@@ -55,9 +55,9 @@ namespace TorbeRel
 			int IAI = 0;
 			int J = 0;
 			int JJ = 0;
-			int Ν = 0;
+			int NLEFT = 0;
 			int YZ = 0;
-			int _N = 0;
+			int IPOS = 0;
 			int ICOUNT = 0;
 			bool FOUND = false;
 			int NPM = 1; // 1-based index into Selected
@@ -85,25 +85,25 @@ namespace TorbeRel
 			//  SET PERMUTATION COUNT = 1 INITIALLY
 			ICOUNT = 1;
 			//  FILL ARRAY A WITH FIRST PERMUTATION
-			Ν = N;
+			NLEFT = N;
 			L = K - 1;
 			for (L2 = 1; L2 <= L; L2++)
 			{
 				YZ = R[L2];
-				_N = 1;
-				while (_N <= YZ)
+				IPOS = 1;
+				while (IPOS <= YZ)
 				{
-					A[L2, _N] = L2;
-					_N++;
+					A[L2, IPOS] = L2;
+					IPOS++;
 				}
 				IA = R[L2] + 1;
-				_N = IA;
-				while (_N <= Ν)
+				IPOS = IA;
+				while (IPOS <= NLEFT)
 				{
-					A[L2, _N] = L2 + 1;
-					_N++;
+					A[L2, IPOS] = L2 + 1;
+					IPOS++;
 				}
-				Ν -= R[L2];
+				NLEFT -= R[L2];
 			}
 			while (true)
 			{
@@ -131,8 +131,8 @@ namespace TorbeRel
 						}
 						if (!FOUND)
 						{
-							//  IF ORDER (Ν, Ν-1,...2,1)
-							//     THEN     REVERSE ORDER = (1,2,...Ν-1,Ν)
+							//  IF ORDER (N, N-1,...2,1)
+							//     THEN     REVERSE ORDER = (1,2,...N-1,N)
 							//     OTHERWISE, CONTINUE THROUGH ALGORITHM
 							if (L1 != 1)
 							{
