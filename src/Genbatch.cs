@@ -45,7 +45,7 @@ public class Genbatch: Form {
    private string message = "This is a rather long message which will not be wrapped";
    private string workdirectory;
    private string directory = @"Temporary\";
-   private List<FileInfo> values;
+   private List<FileInfo> jobs;
    private string exeFilename = @"C:\Program Files\Gen15Ed\Bin\GenBatch.exe";
    private Color colorProgressBar = Color.FromArgb(0,255,0);
    private int sleepMilliSeconds = 1000;
@@ -55,7 +55,7 @@ public class Genbatch: Form {
    private string backExtension = "bst";
    private string outExtension = "lis";
    private int outWidth = 86;
-   private string DaldevoBatchProgram = "Simulation-Batch.gen";
+   private string daldevoBatchProgram = "Simulation-Batch.gen";
    private string collectResults = @"Simulation-Collect.gen|Simulation-Collect.lis|Temporary\Simulation-Collect.bst";
    private string formPosition = "BR";
    /*
@@ -309,8 +309,8 @@ public class Genbatch: Form {
 		//
 		// Operating System ?
 		//
-		string OSyear = Utils.getOSInfo(false);
-		if (OSyear == "7" || OSyear == "") { // === "" to be safe
+		string osVersion = Utils.getOSInfo(false);
+		if (osVersion == "7" || osVersion == "") { // === "" to be safe
   		   OSisWindows7orBeyond = true;
 		} else {
   		   OSisWindows7orBeyond = false;
@@ -358,21 +358,21 @@ public class Genbatch: Form {
       colorProgressBar = Color.FromArgb(red,green,blue);
 
       formPosition = Utils.readString(reader);
-      DaldevoBatchProgram = reader.ReadLine();
+      daldevoBatchProgram = reader.ReadLine();
       collectResults = Utils.readString(reader);
       int n = Convert.ToInt16(reader.ReadLine());
-      values=new List<FileInfo>();
+      jobs=new List<FileInfo>();
       numberJobs=0;
       for (int p=0; p<n; p++) {
          string line = reader.ReadLine();
          result = line.Split('|');
-         int balance=Convert.ToInt16(result[2]);
+         int exitCode=Convert.ToInt16(result[2]);
          bool isRun=true;
          if (Convert.ToInt16(result[3])==0) {
             isRun=false;
          }
-         values.Add(new FileInfo(result[0],result[1],balance,isRun));
-         if (values[p].Execute) {
+         jobs.Add(new FileInfo(result[0],result[1],exitCode,isRun));
+         if (jobs[p].Execute) {
             numberJobs++;
          }
       }
@@ -382,20 +382,20 @@ public class Genbatch: Form {
       System.IO.Directory.SetCurrentDirectory(workdirectory);
       System.IO.Directory.SetCurrentDirectory(directory);
       directory = System.IO.Directory.GetCurrentDirectory();
-      int procossors=System.Environment.ProcessorCount;
+      int processors=System.Environment.ProcessorCount;
 
       if (threadMaximum<=0) {
-         threadMaximum = Convert.ToInt16(System.Math.Ceiling(procossors*3.0/4));
-      } else if (threadMaximum>procossors) {
-         threadMaximum = procossors;
+         threadMaximum = Convert.ToInt16(System.Math.Ceiling(processors*3.0/4));
+      } else if (threadMaximum>processors) {
+         threadMaximum = processors;
       } else {
          // Fine
       }
 
       // Setup timing 
-      TimingSumTimeTicks = new long[procossors+1];
-      TimingNfinished = new int[procossors+1];
-      for (int count=0; count<procossors; count++) {
+      TimingSumTimeTicks = new long[processors+1];
+      TimingNfinished = new int[processors+1];
+      for (int count=0; count<processors; count++) {
          TimingSumTimeTicks[count]=0;
          TimingNfinished[count]=0;
       }
@@ -412,11 +412,11 @@ public class Genbatch: Form {
 		threadFault=0;
 
 		windowState=0;
-		lastFormLocation=new Point(Location.X,(int) Location.Y);
+		lastFormLocation=new Point(Location.X,Location.Y);
 		totalRunTime=new TimeSpan(0,0,0);
 		startTime=DateTime.Now;
 
-      foreach (FileInfo info in values) {
+      foreach (FileInfo info in jobs) {
          if (info.Execute) {
             info.ExitCode=-1; // ProcessBusy;
             ThreadPool.QueueUserWorkItem(new WaitCallback(ProcessFile),info);
@@ -724,7 +724,7 @@ public class Genbatch: Form {
          writer.WriteLine("'" + workdirectory + "\\" + daldevoProgram + "' :");
          writer.WriteLine("'" + workdirectory + "\\" + daldevoBstFile + "' :");
          writer.WriteLine("'" + workdirectory + "\\" + daldevoOutFile + "' :");
-         writer.WriteLine(DaldevoBatchProgram + " :");
+         writer.WriteLine(daldevoBatchProgram + " :");
          writer.WriteLine("'" + fileproject + "' :");
          writer.WriteLine("'" + fileoutput + "' :");
          writer.WriteLine(deleteFiles + " :");
@@ -732,13 +732,12 @@ public class Genbatch: Form {
          writer.WriteLine(outExtension + " :");
          writer.WriteLine("'" + elapsedtimeAv + "' :");
          writer.WriteLine("'" + runtimeAv + "' :");
-         writer.WriteLine(values.Count + " :");
+         writer.WriteLine(jobs.Count + " :");
          writer.WriteLine(numberJobs + " :");
          writer.WriteLine(outWidth + " :");
 
-		   foreach (FileInfo arg in values) {
-    	      if (arg.Execute) {
-    			FileInfo info=(FileInfo) arg;
+		   foreach (FileInfo info in jobs) {
+    	      if (info.Execute) {
                   string line="'" + info.Filename + "'";
                   line=line + " " + info.ExitCode;
                   line=line + " '" + info.StartTime.ToString("yyyy-MM-dd") + ".." + info.StartTime.ToString("HH:mm:ss") + "'";
@@ -766,7 +765,6 @@ public class Genbatch: Form {
             // Start the child process if possible
             using (Process process = Process.Start(start)) {
                process.WaitForExit();
-               int exitCodeCollect=process.ExitCode;
             }
          } catch {
          }
@@ -775,14 +773,14 @@ public class Genbatch: Form {
       } else {
          StreamWriter writer=new StreamWriter(daldevoOutFile);
  
-         string A = "Mean run time:     None";
-         string B = "Mean elapsed time: None";
+         string meanRunTime = "Mean run time:     None";
+         string meanElapsedTime = "Mean elapsed time: None";
          if (threadFinished>0) {
-            A=A.Replace("None",runtimeAv);
-            B=B.Replace("None",elapsedtimeAv);
+            meanRunTime=meanRunTime.Replace("None",runtimeAv);
+            meanElapsedTime=meanElapsedTime.Replace("None",elapsedtimeAv);
          }
-         writer.WriteLine(B);
-         writer.WriteLine(A);
+         writer.WriteLine(meanElapsedTime);
+         writer.WriteLine(meanRunTime);
          writer.WriteLine("\n");
          writer.WriteLine("Exit   Explanation");
          writer.WriteLine("----------------------------------------");
@@ -795,57 +793,55 @@ public class Genbatch: Form {
          writer.WriteLine("  -5   FAULT: C# program error");
          writer.WriteLine("\n");
 
-         int ii0=8;
-         int ii1=12;
-         foreach (FileInfo st in values) {
-            FileInfo values1=(FileInfo) st;
-            ii0=Math.Max(ii0,values1.Filename.Length);
-            ii1=Math.Max(ii1,showTimeSpan(values1.EndTime-values1.StartTime).Length);
+         int fileNameWidth=8;
+         int elapsedWidth=12;
+         foreach (FileInfo info in jobs) {
+            fileNameWidth=Math.Max(fileNameWidth,info.Filename.Length);
+            elapsedWidth=Math.Max(elapsedWidth,showTimeSpan(info.EndTime-info.StartTime).Length);
          }
-         ii1=ii1+2;
+         elapsedWidth=elapsedWidth+2;
 
-         int jj0=4;
-         int jj1=24;
+         int exitWidth=4;
+         int timeWidth=24;
 
          string outString=
-            "Exit".PadLeft(jj0,' ') + "   " + "FileName".PadRight(ii0,' ') +
-                "StartTime".PadLeft(jj1+3,' ') +
-                           "EndTime".PadLeft(jj1,' ') + 
-                           "ElapsedTime".PadLeft(ii1,' ');
+            "Exit".PadLeft(exitWidth,' ') + "   " + "FileName".PadRight(fileNameWidth,' ') +
+                "StartTime".PadLeft(timeWidth+3,' ') +
+                           "EndTime".PadLeft(timeWidth,' ') + 
+                           "ElapsedTime".PadLeft(elapsedWidth,' ');
          writer.WriteLine(outString);
          writer.WriteLine("-".PadLeft(outString.Length,'-'));
 
-         DateTime dateempty=new DateTime(1,1,1);
+         DateTime dateempty=DateTime.MinValue;
          bool nonempty;
-         foreach (FileInfo st in values) {
-            FileInfo values1=(FileInfo) st;
+         foreach (FileInfo info in jobs) {
             nonempty=true;
-            outString=values1.ExitCode.ToString().PadLeft(jj0,' ') + "   "
-            + values1.Filename.PadRight(ii0,' ');
+            outString=info.ExitCode.ToString().PadLeft(exitWidth,' ') + "   "
+            + info.Filename.PadRight(fileNameWidth,' ');
 
-            string tempo;
-            if (values1.StartTime!=dateempty) {
-               tempo=values1.StartTime.ToString("yyyy-MM-dd") + ".." + values1.StartTime.ToString("HH:mm:ss");
+            string field;
+            if (info.StartTime!=dateempty) {
+               field=info.StartTime.ToString("yyyy-MM-dd") + ".." + info.StartTime.ToString("HH:mm:ss");
             } else {
                nonempty=false;
-               tempo="-";
+               field="-";
             }
-            outString=outString + tempo.PadLeft(jj1,' ');
+            outString=outString + field.PadLeft(timeWidth,' ');
 
-            if (values1.EndTime!=dateempty) {
-               tempo=values1.EndTime.ToString("yyyy-MM-dd") + ".." + values1.EndTime.ToString("HH:mm:ss");
+            if (info.EndTime!=dateempty) {
+               field=info.EndTime.ToString("yyyy-MM-dd") + ".." + info.EndTime.ToString("HH:mm:ss");
             } else {
                nonempty=false;
-               tempo="-";
+               field="-";
             }
-            outString=outString + tempo.PadLeft(jj1,' ');
+            outString=outString + field.PadLeft(timeWidth,' ');
 
             if (nonempty) {
-               tempo=showTimeSpan(values1.EndTime-values1.StartTime);
+               field=showTimeSpan(info.EndTime-info.StartTime);
             } else {
-               tempo="-";
+               field="-";
             }
-            outString=outString + tempo.PadLeft(ii1,' ');
+            outString=outString + field.PadLeft(elapsedWidth,' ');
 
             writer.WriteLine(outString);
          }
@@ -869,7 +865,7 @@ public class Genbatch: Form {
          try {
          Process[] processes = Process.GetProcessesByName(procName);
          foreach (Process process in processes) {
-            foreach (FileInfo info in values) {
+            foreach (FileInfo info in jobs) {
                if (process.Id == info.ProcessId) {
                   info.TryingToKill=true;
                   try {
