@@ -1,7 +1,6 @@
 namespace TalraDex
 {
     using System;
-    using System.Runtime.CompilerServices;
     
     
     public class FileInfo
@@ -163,8 +162,8 @@ namespace TalraDex
             {
                 this.Execute = false;
             }
-            this.StartTime = new DateTime(1, 1, 1);
-            this.EndTime = new DateTime(1, 1, 1);
+            this.StartTime = DateTime.MinValue;
+            this.EndTime = DateTime.MinValue;
             this.TryingToKill = false;
         }
     }

@@ -67,7 +67,7 @@ namespace TalraDex
                     if (!negforecolor)
                     {
                         //Make The Resulted Progress 'Repetitive'
-                        Int32 segwidth = (int)Math.Round((double)(0.2 * (pWidth - rect.X)));
+                        Int32 segwidth = (int)Math.Round(0.2 * (pWidth - rect.X));
                         if (segwidth > 0)
                         {
                             segwidth = Math.Min(segwidth, 20);

@@ -4,8 +4,6 @@ namespace TorbeRel
     using System.Collections.Generic;
     using System.IO;
     using System.Reflection;
-    using System.Runtime.CompilerServices;
-    using System.Reflection.Emit;
     using System.Text;
     using System.Text.RegularExpressions;
     using System.Windows.Forms;
@@ -18,21 +16,16 @@ namespace TorbeRel
             rgb.R = red;
             rgb.G = green;
             rgb.B = blue;
-            RGB rgb2;
-            rgb2.R = rgb.R;
-            rgb2.G = rgb.G;
-            rgb2.B = rgb.B;
-            HSB hSB = ConvertToHSB(rgb2);
-            if (hSB.H < 180.0)
+            HSB hsb = ConvertToHSB(rgb);
+            if (hsb.H < 180.0)
             {
-                hSB.H += 180.0;
+                hsb.H += 180.0;
             }
             else
             {
-                hSB.H -= 180.0;
+                hsb.H -= 180.0;
             }
-            rgb2 = ConvertToRGB(hSB);
-            return rgb2;
+            return ConvertToRGB(hsb);
         }
 
         internal static RGB ConvertToRGB(HSB hsb)
@@ -154,7 +147,7 @@ namespace TorbeRel
             {
                 if (streamReader != null)
                 {
-                    ((IDisposable)streamReader).Dispose();
+                    streamReader.Dispose();
                 }
             }
             StreamWriter streamWriter = new StreamWriter(file);
@@ -317,7 +310,7 @@ namespace TorbeRel
                 {
                     selectedPath = selectedPath.Substring(0, selectedPath.Length - 1);
                 }
-                streamWriter.WriteLine(Convert.ToString('\'') + selectedPath + "' :");
+                streamWriter.WriteLine("'" + selectedPath + "' :");
             }
             streamWriter.Close();
         }
@@ -325,7 +318,7 @@ namespace TorbeRel
         private string ShowFBD(string title, string rootFolder, bool newfolderButton)
         {
             string path = "*";
-            uint options = Convert.ToUInt32(0);
+            uint options = 0;
             if (!newfolderButton)
             {
                 options |= 512u;
