@@ -15,9 +15,9 @@ public static class Utils
         return s.Substring(0, s.Length - 1);
     }
 
-    public static string readString(string sr)
+    public static string readString(string text)
     {
-        string s = sr.Substring(1);
+        string s = text.Substring(1);
         return s.Substring(0, s.Length - 1);
     }
     #region "Form Positioning"
@@ -182,7 +182,7 @@ class Qfilename
                 {
                     Directory.SetCurrentDirectory(Newpath);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     // The requested directory is not available: report it and stop.
                     sw.WriteLine("-1 :"); sw.Close();
@@ -215,9 +215,6 @@ class Qfilename
 
                 foreach (string fileName in sel)
                 {
-                    FileInfo MyFileInfo = new FileInfo(fileName);
-                    string MyExt = MyFileInfo.Extension.Replace(".", "");
-
                     sw.WriteLine("'" + fileName + "'");
                     sw.WriteLine("'" + Path.GetFileNameWithoutExtension(fileName) + "'");
                     sw.WriteLine("'" + Path.GetExtension(fileName).Replace(".", "") + "'");
@@ -231,7 +228,7 @@ class Qfilename
                 sw.WriteLine("0 :");
             }
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             sw.WriteLine("-2 :");
         }
