@@ -91,6 +91,7 @@ namespace TorbeRel
             double DFN = System.Convert.ToDouble(NC);
             double DFK = System.Convert.ToDouble(KX);
             double FAC = F;
+            if (FAC <= 0) FAC = 2;
             double SCL;
             if (FD == 0)
             {
