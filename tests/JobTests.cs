@@ -34,6 +34,15 @@ namespace TalraDex.Tests
             return Run("Rpls", data.Concat(options).ToArray());
         }
 
+        // NP 4, 20 observations, criterion 1, one best subset per size, the given Cp penalty; correlations as RselectFindsTheBestSubsetOfEachSize says
+        internal static string[] Rselect(string penalty)
+        {
+            return Run("Rselect",
+                "4", "0", "20", "1", penalty, "1", "0", "0", "1", "3", "1", "1", "0", "0", "", "", "", "", "", "",
+                "1", "0.8", "0", "0.2", "0.8", "1", "0", "-0.2", "0", "0", "1", "0.4", "0.2", "-0.2", "0.4", "1",
+                "0", "0", "0", "0");
+        }
+
         internal static string NewFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
@@ -67,10 +76,7 @@ namespace TalraDex.Tests
         {
             // Correlations: x1,x2 0.8 with each other, x3 with neither; y: 0.2, -0.2, 0.4.
             // By hand: {x3} 16 %, {x1,x2} (0.04 + 0.04 + 2 * 0.04 * 0.8) / 0.36 = 40 %, all three 40 + 16 = 56 %.
-            string[] result = Run("Rselect",
-                "4", "0", "20", "1", "2", "1", "0", "0", "1", "3", "1", "1", "0", "0", "", "", "", "", "", "",
-                "1", "0.8", "0", "0.2", "0.8", "1", "0", "-0.2", "0", "0", "1", "0.4", "0.2", "-0.2", "0.4", "1",
-                "0", "0", "0", "0");
+            string[] result = Rselect("2");
             Assert.Equal("0", result[0]);
             Assert.Equal(16.0, Convert.ToDouble(result[3]), 9);
             Assert.Equal(40.0, Convert.ToDouble(result[4]), 9);

@@ -19,11 +19,8 @@ namespace TalraDex.Tests
         [Fact]
         public void RselectTakesACpPenaltyOfZeroAsTwo()
         {
-            // the job test's input with a penalty of 0; Cp of {x3}: 0.84 / 1 + 2 * 2 - 20
-            string[] result = JobTests.Run("Rselect",
-                "4", "0", "20", "1", "0", "1", "0", "0", "1", "3", "1", "1", "0", "0", "", "", "", "", "", "",
-                "1", "0.8", "0", "0.2", "0.8", "1", "0", "-0.2", "0", "0", "1", "0.4", "0.2", "-0.2", "0.4", "1",
-                "0", "0", "0", "0");
+            // the Cp column with a penalty of 0; {x3}: 0.84 / 1 + 2 * 2 - 20
+            string[] result = JobTests.Rselect("0");
             Assert.Equal(-15.16, System.Convert.ToDouble(result[9]), 9);
             Assert.Equal(-13.4, System.Convert.ToDouble(result[10]), 9);
             Assert.Equal(-11.56, System.Convert.ToDouble(result[11]), 9);
