@@ -568,6 +568,8 @@ public class Genbatch: Form {
 		if (localThreadMaximum==0) {
           saveSleepMilliSeconds=sleepMilliSeconds;
           sleepMilliSeconds=500;
+        } else {
+          sleepMilliSeconds=saveSleepMilliSeconds;
         }
       showTitle();
 	}
@@ -638,12 +640,10 @@ public class Genbatch: Form {
       info.EndTime=DateTime.Now;
 
       // Deliver the exit code
-      TimingNfinished[info.nThreadsWhenStarted]++;
-      TimingSumTimeTicks[info.nThreadsWhenStarted]+=(info.EndTime-info.StartTime).Ticks;
-      totalRunTime+=info.EndTime-info.StartTime;
-
-      
       lock (countLock) {
+         TimingNfinished[info.nThreadsWhenStarted]++;
+         TimingSumTimeTicks[info.nThreadsWhenStarted]+=(info.EndTime-info.StartTime).Ticks;
+         totalRunTime+=info.EndTime-info.StartTime;
          threadCount--;
          threadFinished++;
          if (info.ExitCode==2) threadWarning++;
@@ -760,16 +760,20 @@ public class Genbatch: Form {
          start.CreateNoWindow=true;
          start.UseShellExecute=false;
          start.WindowStyle=ProcessWindowStyle.Hidden;
+         bool collected=false;
          try {
 
             // Start the child process if possible
             using (Process process = Process.Start(start)) {
                process.WaitForExit();
+               collected=process.ExitCode==0 || process.ExitCode==1; // Successful, with or without warnings
             }
          } catch {
          }
-         File.Delete(fileproject);
-         File.Delete(fileoutput);
+         if (collected) { // Keep the files of a failed collect step
+            File.Delete(fileproject);
+            File.Delete(fileoutput);
+         }
       } else {
          StreamWriter writer=new StreamWriter(daldevoOutFile);
  
@@ -1015,6 +1019,7 @@ public class Genbatch: Form {
    }
 
    private string showTimeSpan(TimeSpan span) {
+      span=TimeSpan.FromSeconds(Math.Round(span.TotalSeconds)); // 59.5 seconds and more carry to the minute
       Int32 seconds=(int) Math.Round((1000.0*span.Seconds + span.Milliseconds)/1000.0);
       if (span.Days==0) {
          return String.Format("{0:00}:{1:00}:{2:00}",span.Hours,span.Minutes,seconds);

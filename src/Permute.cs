@@ -105,7 +105,7 @@ namespace TorbeRel
 				}
 				NLEFT -= R[L2];
 			}
-			while (true)
+			while (NPM <= Nselected)
 			{
 				L = K - 1;
 				L1 = R[K] + R[L];

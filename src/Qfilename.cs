@@ -132,7 +132,7 @@ public static class Utils
             }
 
             string WOW;
-            WOW = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
+            WOW = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432") ?? Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
             int WOWvalue =  (!String.IsNullOrEmpty(WOW) & String.Compare(WOW, 0, "x86", 0, 3, true) != 0) ? 64 : 32;
             OsString += " " + WOWvalue.ToString() + "-bit";
         }
@@ -172,10 +172,10 @@ class Qfilename
 
         // open the file for writing
         StreamWriter sw = new StreamWriter(file);
-        Directory.SetCurrentDirectory(Oldpath);
         
         try
         {
+            Directory.SetCurrentDirectory(Oldpath);
             if (Newpath != "")
             {
                 try

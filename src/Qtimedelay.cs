@@ -10,7 +10,7 @@ namespace TorbeRel
             StreamReader reader = new StreamReader(file);
             var rtimedelay = Convert.ToDouble(reader.ReadLine());
             reader.Close();
-            int sleepTime = Convert.ToInt16(Math.Round(1000 * rtimedelay));
+            int sleepTime = Convert.ToInt32(Math.Round(1000 * rtimedelay));
             Thread.Sleep(sleepTime);
         }
     }

@@ -29,7 +29,7 @@ namespace TalraDex
             int pWidth;
 
             //Find The Progress Position Relative To The Control
-            pWidth = (int)Math.Round((Width - 2) * ((double)Value / (double)Maximum));
+            pWidth = (int)Math.Round((Width - 2) * ((double)(Value - Minimum) / (double)(Maximum - Minimum)));
 
             //Create The Progress Effect
             using (Image image = new Bitmap(Width, Height))
@@ -63,6 +63,7 @@ namespace TalraDex
                     LinearGradientBrush br = new LinearGradientBrush(rect, comendcol, comstarcol, LinearGradientMode.Vertical);
 
                     gdi.FillRectangle(br, rect);
+                    br.Dispose();
 
                     if (!negforecolor)
                     {
@@ -77,10 +78,12 @@ namespace TalraDex
                             Rectangle rect1 = new Rectangle(rect.X, rect.Y, segwidth, rect.Height);
                             LinearGradientBrush br1 = new LinearGradientBrush(rect1, comstarcol, comendcol, LinearGradientMode.BackwardDiagonal);
                             gdi.FillRectangle(br1, rect1);
+                            br1.Dispose();
 
                             rect1 = new Rectangle(pWidth - segwidth, rect.Y, segwidth + 1, rect.Height);
                             br1 = new LinearGradientBrush(rect1, comstarcol, comendcol, LinearGradientMode.ForwardDiagonal);
                             gdi.FillRectangle(br1, rect1);
+                            br1.Dispose();
                         }
                     }
 

@@ -207,15 +207,15 @@ namespace TorbeRel
             streamReader.Close();
             DialogResult dialogResult = MessageBox.Show(message, title, messageBoxButtons, messageBoxIcon);
             StreamWriter streamWriter = new StreamWriter(file);
-            if (dialogResult == DialogResult.Cancel)
+            if (dialogResult == DialogResult.Cancel || dialogResult == DialogResult.Abort)
             {
                 streamWriter.WriteLine("-1 :");
             }
-            else if (dialogResult == DialogResult.No)
+            else if (dialogResult == DialogResult.No || dialogResult == DialogResult.Ignore)
             {
                 streamWriter.WriteLine("0 :");
             }
-            else if (dialogResult == DialogResult.Yes || dialogResult == DialogResult.OK)
+            else if (dialogResult == DialogResult.Yes || dialogResult == DialogResult.OK || dialogResult == DialogResult.Retry)
             {
                 streamWriter.WriteLine("1 :");
             }
@@ -352,7 +352,7 @@ namespace TorbeRel
     {
         public int FortranInt(double x)
         {
-            return Convert.ToInt16(Math.Truncate(x));
+            return Convert.ToInt32(Math.Truncate(x));
         }
     }
 }

@@ -82,6 +82,16 @@ namespace TalraDex.Tests
         }
 
         [Fact]
+        public void TimesAreShownInWholeSecondsThatCarry()
+        {
+            Genbatch form = (Genbatch)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(Genbatch));
+            GC.SuppressFinalize(form);
+            object shown = typeof(Genbatch).GetMethod("showTimeSpan", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(form, new object[] { TimeSpan.FromSeconds(59.6) });
+            Assert.Equal("00:01:00", shown);
+        }
+
+        [Fact]
         public void NoJobToRunStillWritesTheListing()
         {
             Timer stop = new Timer();
@@ -97,6 +107,7 @@ namespace TalraDex.Tests
         public void CollectStepWritesCoutputAndRunsTheProgram()
         {
             string folder = JobTests.NewFolder();
+            File.WriteAllText(Path.Combine(folder, "collect.gen"), "");
             string[] listing = Run(folder, FakeGenBatch(folder), "'collect.gen'|'collect.lis'|'collect.bst'", "a.gen|1 BS6=\"a.bst\"|0|1");
             Assert.Null(listing);
             string[] coutput = File.ReadAllLines(Path.Combine(folder, "Coutput.dat"));
@@ -107,6 +118,8 @@ namespace TalraDex.Tests
             Assert.Equal(":", coutput[17]);
             string[] calls = File.ReadAllLines(Path.Combine(folder, "calls.log"));
             Assert.StartsWith("IN=collect.gen/200, OUT=collect.lis/86, IN4=Coutput.dat/200, BS6=", calls[1]);
+            // the collect call fails (its first argument is no exit code): its files are kept
+            Assert.True(File.Exists(Path.Combine(folder, "collect.gen")));
         }
     }
 }

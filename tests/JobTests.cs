@@ -115,6 +115,7 @@ namespace TalraDex.Tests
         {
             string[] result = Run("Permute", "2", "2", "1", "3", "1", "2", "3");
             Assert.Equal(new[] { "0", "1", "1", "2", "1", "2", "1", "2", "1", "1" }, result);
+            Assert.Equal(new[] { "0" }, Run("Permute", "2", "2", "1", "0")); // none chosen
         }
 
         [Fact]
@@ -131,12 +132,17 @@ namespace TalraDex.Tests
             Stopwatch watch = Stopwatch.StartNew();
             Run("Qtimedelay", "0.3");
             Assert.True(watch.ElapsedMilliseconds >= 300);
+            // past 32767 milliseconds
+            watch.Restart();
+            Run("Qtimedelay", "33");
+            Assert.True(watch.ElapsedMilliseconds >= 33000);
         }
 
         [Fact]
         public void FortranIntTruncatesTowardZero()
         {
             Assert.Equal(-2, new Functions().FortranInt(-2.7));
+            Assert.Equal(40000, new Functions().FortranInt(40000.7));
         }
 
         [Fact]
@@ -147,6 +153,8 @@ namespace TalraDex.Tests
             string[] result = Run("Qyesno", "'Question'", "2", "'Go on?'", "'@hrtReally'", "YesNo", "Question");
             Assert.Equal("Question", title);
             Assert.Equal(new[] { "1 :" }, result);
+            Answer(Confirm);
+            Assert.Equal(new[] { "1 :" }, Run("Qyesno", "'Question'", "1", "'Try again?'", "RetryCancel", "Question"));
         }
 
         [Fact]

@@ -39,6 +39,10 @@ namespace TalraDex.Tests
             string[] result = JobTests.Run("Qfilename",
                 "'Pick a file'", "'" + missing + "'", "'" + Path.GetTempPath() + "'", "NO", "NO", "gen", "1", "'Gen files|*.gen'");
             Assert.Equal(new[] { "-1 :" }, result);
+            // a missing starting folder is another error
+            result = JobTests.Run("Qfilename",
+                "'Pick a file'", "''", "'" + missing + "'", "NO", "NO", "gen", "1", "'Gen files|*.gen'");
+            Assert.Equal(new[] { "-2 :" }, result);
         }
 
         [Fact]
