@@ -1020,7 +1020,7 @@ public class Genbatch: Form {
 
    private string showTimeSpan(TimeSpan span) {
       span=TimeSpan.FromSeconds(Math.Round(span.TotalSeconds)); // 59.5 seconds and more carry to the minute
-      Int32 seconds=(int) Math.Round((1000.0*span.Seconds + span.Milliseconds)/1000.0);
+      Int32 seconds=span.Seconds;
       if (span.Days==0) {
          return String.Format("{0:00}:{1:00}:{2:00}",span.Hours,span.Minutes,seconds);
       } else if (span.Days==1) {    

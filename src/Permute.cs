@@ -207,8 +207,6 @@ namespace TorbeRel
 						sw.WriteLine(A[K, ii]);
 					}
 					NPM++;
-					if (NPM > Nselected)
-						break;
 				}
 				ICOUNT++;
 			}
